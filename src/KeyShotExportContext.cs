@@ -650,12 +650,12 @@ namespace KeyShot9Exporter
 
         public RenderNodeAction OnLinkBegin(LinkNode node)
         {
+            // The group name is read before the linked document is pushed, so it comes from the
+            // link instance element.
+            addGroup(GetCurrentElementName());
             // A linked document becomes current, so element and material lookups inside the link
             // resolve against it until OnLinkEnd pops it.
             documentStack.Push(node.GetDocument());
-            // The group name is read before the link's elements are pushed, so it comes from the
-            // link instance element.
-            addGroup(GetCurrentElementName());
             insertTransform(node.GetTransform());
             return RenderNodeAction.Proceed;
         }
