@@ -167,7 +167,7 @@ namespace Autodesk.Revit.DB
         public XYZ ForwardDirection { get; }
     }
 
-    public enum BackgroundStyle { Sky, Color }
+    public enum BackgroundStyle { Sky }
     public class RenderingSettings { public BackgroundStyle BackgroundStyle { get; set; } }
     public class SunAndShadowSettings { }
 
@@ -446,12 +446,11 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual, ReadOnly }
+    public enum TransactionMode { ReadOnly }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }

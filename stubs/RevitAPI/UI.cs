@@ -6,8 +6,8 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Cancelled = 1, Succeeded = 0, Failed = -1 }
-    public enum TaskDialogResult { None = 0, Cancel = 2, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002 }
+    public enum Result { Cancelled = 1, Succeeded = 0 }
+    public enum TaskDialogResult { Cancel = 2, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002 }
     public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002 }
     public enum ItemSelectionDialogResult { Confirmed, Canceled }
 
