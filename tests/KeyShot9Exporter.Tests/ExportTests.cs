@@ -111,6 +111,7 @@ namespace KeyShot9Exporter.Tests
         [Fact]
         public void Job1_AFailedConnectionShowsTheErrorAndExportsNothing()
         {
+            Environment.SetEnvironmentVariable("SCENEAPI_LIVE", null);
             string shown = Run("1\nn\nn\n");
             Assert.Contains("KeyShot Export: An error occured during connection to KeyShot: \nno renderer is running", shown);
             Assert.False(SceneApiWrapper.connected);
