@@ -185,10 +185,9 @@ namespace Autodesk.Revit.DB
     {
         public ViewOrientation3D Orientation { get; set; } = new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY);
         public CameraInfo CameraInfo { get; set; } = new CameraInfo();
-        public RenderingSettings RenderingSettings { get; set; } = new RenderingSettings();
-        public SunAndShadowSettings SunAndShadowSettings { get; set; } = new SunAndShadowSettings();
+        public SunAndShadowSettings SunAndShadowSettings { get; } = new SunAndShadowSettings();
         public ViewOrientation3D GetOrientation() => Orientation;
-        public RenderingSettings GetRenderingSettings() => RenderingSettings;
+        public RenderingSettings GetRenderingSettings() => new RenderingSettings();
     }
 
     public class ModelPath
@@ -372,7 +371,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Visual
 {
-    public enum AssetType { Appearance, Structural, Thermal }
+    public enum AssetType { Appearance }
 
     public class AssetProperty
     {
@@ -385,7 +384,6 @@ namespace Autodesk.Revit.DB.Visual
 
     public class Asset : AssetProperty
     {
-        public AssetType AssetType { get; set; } = AssetType.Appearance;
         public List<AssetProperty> Properties { get; } = new List<AssetProperty>();
         public int Size => Properties.Count;
         public AssetProperty Get(int index) => Properties[index];
@@ -438,9 +436,9 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public class Application
     {
-        /// <summary>The application's asset library.</summary>
+        /// <summary>The application's appearance asset library.</summary>
         public List<Asset> Library { get; } = new List<Asset>();
-        public IList<Asset> GetAssets(AssetType assetType) => Library.Where(a => a.AssetType == assetType).ToList();
+        public IList<Asset> GetAssets(AssetType assetType) => Library;
     }
 }
 
