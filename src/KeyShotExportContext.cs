@@ -26,8 +26,8 @@ namespace KeyShot9Exporter
         /// Buffer for instance geometry, keyed by material and normal distribution, so meshes with
         /// per-face and other normals are never merged into one object.
         /// </summary>
-        private Dictionary<KeyValuePair<ElementId, DistributionOfNormals>, PolyMesh> materialMeshMap = new Dictionary<KeyValuePair<ElementId, DistributionOfNormals>, PolyMesh>();
-        private HashSet<int> usedMaterials = new HashSet<int>();
+        private Dictionary<KeyValuePair<int, DistributionOfNormals>, PolyMesh> materialMeshMap = new Dictionary<KeyValuePair<int, DistributionOfNormals>, PolyMesh>();
+        private Dictionary<KeyValuePair<Document, int>, int> usedMaterials = new Dictionary<KeyValuePair<Document, int>, int>();
 
         /// <summary>
         /// Determines whether the export is inside an instance
@@ -43,6 +43,7 @@ namespace KeyShot9Exporter
         public uint CurrentPolymeshIndex { get; set; }
         private Stack<ElementId> elementStack = new Stack<ElementId>();
         private ElementId currentMaterialId = ElementId.InvalidElementId;
+        private int currentSceneMaterialId = ElementId.InvalidElementId.IntegerValue;
         private Dictionary<uint, ElementId> polymeshToMaterialId = new Dictionary<uint, ElementId>();
         private bool tranformCompass = true;
         private Transform northTransform = Transform.Identity;
@@ -170,7 +171,7 @@ namespace KeyShot9Exporter
             // written once by insertMeshes, instead of as one object per polymesh.
             if (currentMaterialId != null && inInstance)
             {
-                var key = new KeyValuePair<ElementId, DistributionOfNormals>(currentMaterialId, polymesh.DistributionOfNormals);
+                var key = new KeyValuePair<int, DistributionOfNormals>(currentSceneMaterialId, polymesh.DistributionOfNormals);
                 if (!materialMeshMap.ContainsKey(key))
                 {
                     materialMeshMap.Add(key, new PolyMesh());
@@ -240,9 +241,9 @@ namespace KeyShot9Exporter
                 UV uV = polymesh.GetUV(i);
                 SceneApiWrapper.addUV((float)uV.U, (float)uV.V);
             }
-            // The material is referenced by its integer id, which must match the id passed to the
+            // The material is referenced by its scene id, which must match the id passed to the
             // set* call in addMaterial.
-            SceneApiWrapper.setMaterial(currentMaterialId.IntegerValue);
+            SceneApiWrapper.setMaterial(currentSceneMaterialId);
             SceneApiWrapper.endTriangleObject();
             if (!inInstance && CurrentElement.Category != null)
             {
@@ -263,15 +264,19 @@ namespace KeyShot9Exporter
         public void OnMaterial(MaterialNode node)
         {
             currentMaterialId = node.MaterialId;
-            // Each material is defined once per export. Later nodes only switch currentMaterialId,
-            // and polymeshes reference the material already defined.
-            if (usedMaterials.Contains(currentMaterialId.IntegerValue))
+            // Each material is defined once per export and document, as a linked model's ids can
+            // repeat the host's. Later nodes only switch the current material, and polymeshes
+            // reference the material already defined. A material keeps its integer id as scene id
+            // unless another document's material took it; then it gets a free one below -1.
+            var key = new KeyValuePair<Document, int>(currentDocument, currentMaterialId.IntegerValue);
+            if (usedMaterials.TryGetValue(key, out currentSceneMaterialId))
             {
                 return;
             }
+            currentSceneMaterialId = usedMaterials.ContainsValue(key.Value) ? -2 - usedMaterials.Count : key.Value;
             Material mat = currentDocument.GetElement(currentMaterialId) as Material;
             addMaterial(mat);
-            usedMaterials.Add(currentMaterialId.IntegerValue);
+            usedMaterials.Add(key, currentSceneMaterialId);
         }
 
         private string GetMaterialName(ElementId materialId)
@@ -505,7 +510,7 @@ namespace KeyShot9Exporter
                     SceneApiWrapper.addUV((float)uV.U, (float)uV.V);
                 }
 
-                int id = entry.Key.Key.IntegerValue;
+                int id = entry.Key.Key;
                 SceneApiWrapper.setMaterial(id);
                 SceneApiWrapper.endTriangleObject();
             }
@@ -576,57 +581,57 @@ namespace KeyShot9Exporter
             // build material from parameters
             if (luminance > 0)
             {
-                SceneApiWrapper.setEmissive(mat.Id.IntegerValue, mat.Name);
+                SceneApiWrapper.setEmissive(currentSceneMaterialId, mat.Name);
             }
             else if (mat.MaterialClass == "Metal")
             {
                 // Channels are scaled from 0..255 to 0..1. For example, Red 255 becomes 1.0.
-                SceneApiWrapper.setMetal(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setMetal(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Plastic")
             {
-                SceneApiWrapper.setPlastic(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setPlastic(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Glass")
             {
                 // Glass ignores the material colour and is always sent as white.
-                SceneApiWrapper.setGlass(mat.Id.IntegerValue, mat.Name, 1, 1, 1);
+                SceneApiWrapper.setGlass(currentSceneMaterialId, mat.Name, 1, 1, 1);
             }
             else if (mat.MaterialClass == "Concrete")
             {
-                SceneApiWrapper.setDiffuse(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setDiffuse(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Miscellaneous")
             {
-                SceneApiWrapper.setDiffuse(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setDiffuse(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Wood")
             {
-                SceneApiWrapper.setDiffuse(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setDiffuse(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Paint")
             {
-                SceneApiWrapper.setDiffuse(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setDiffuse(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Stone")
             {
-                SceneApiWrapper.setDiffuse(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setDiffuse(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Leather")
             {
-                SceneApiWrapper.setPlastic(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setPlastic(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Ceramic")
             {
-                SceneApiWrapper.setDiffuse(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setDiffuse(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else if (mat.MaterialClass == "Fabric")
             {
-                SceneApiWrapper.setDiffuse(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setDiffuse(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
             else
             {
-                SceneApiWrapper.setDiffuse(mat.Id.IntegerValue, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
+                SceneApiWrapper.setDiffuse(currentSceneMaterialId, mat.Name, color.Red / 255.0f, color.Green / 255.0f, color.Blue / 255.0f);
             }
         }
 
@@ -820,7 +825,7 @@ namespace KeyShot9Exporter
                     AssetPropertyString cacheString = asset.FindByName("lightProfileCacheData") as AssetPropertyString;
                     if (cacheString != null)
                     {
-                        var bytes = Encoding.Unicode.GetBytes(cacheString.Value);
+                        var bytes = Encoding.UTF8.GetBytes(cacheString.Value);
                         // IES data from the light's cached profile is written into the renderer's
                         // textures folder under the web file's name.
                         var dir = (String)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Telbelix\\KeyShot 9", "ResourceFolder", "");

@@ -234,7 +234,7 @@ namespace KeyShot9Exporter.Tests
 
             string iesPath = dir + "/textures/spot.ies";
             Assert.Contains("addIesLight Spot " + iesPath, lines);
-            Assert.Equal(Encoding.Unicode.GetBytes("IESNA:LM-63-2002"), File.ReadAllBytes(iesPath));
+            Assert.Equal(Encoding.ASCII.GetBytes("IESNA:LM-63-2002"), File.ReadAllBytes(iesPath));
             Assert.Contains(lines, l => l.StartsWith("addPointLight Escape "));
             Assert.False(File.Exists(Path.Combine(dir, "escape.ies")));
         }
@@ -255,16 +255,22 @@ namespace KeyShot9Exporter.Tests
             var site = new Document { Title = "Site" };
             site.Add(new View3D { Name = "Site 3D" });
             var stone = site.Add(new Material { Name = "Stone", MaterialClass = "Stone", Color = new Color(255, 255, 255) });
-            site.Add(new Element { Name = "Kerb", Category = new Category { Name = "Site" }, Nodes = { new MaterialNode(stone.Id), Triangle() } });
-            // The link instance's id is the linked stone material's id, so a lookup in the wrong
-            // document would name the group after the stone.
+            var kerb = site.Add(new Element { Name = "Kerb", Category = new Category { Name = "Site" }, Nodes = { new MaterialNode(stone.Id), Triangle() } });
+            // The host's brick has the linked stone's id, and the link instance has the kerb's id,
+            // so a lookup in the wrong document would name the group after the kerb.
+            ElementId brick = Mat("Brick", "Stone");
             var link = doc.Add(new Element { Name = "Site link", Nodes = { new LinkNode { Document = site, Transform = Transform.CreateTranslation(new XYZ(10, 0, 0)) } } });
-            Assert.Equal(stone.Id, link.Id);
+            doc.Add(new Element { Name = "Wall", Category = walls, Nodes = { new MaterialNode(brick), Triangle() } });
+            Assert.Equal(stone.Id, brick);
+            Assert.Equal(kerb.Id, link.Id);
 
             string scene = string.Join("\n", Export());
             Assert.Contains(string.Join("\n", "beginGroup Site link", Identity, "transform 1 0 0 0 0 1 0 0 0 0 1 0 10 0 0 1",
                 "setDiffuse " + stone.Id.IntegerValue + " Stone 1 1 1", "beginGroup Site", "beginTriangleObject Kerb"), scene);
-            Assert.EndsWith("endGroup\nendGroup\ncloseFile", scene);
+            // The brick, met second, takes a free scene id so it does not stand for the stone.
+            Assert.Contains(string.Join("\n", "setMaterial " + stone.Id.IntegerValue, "endTriangleObject", "endGroup", "endGroup",
+                "setDiffuse -3 Brick 1 0 0", "beginGroup Walls", Identity, "beginTriangleObject Wall"), scene);
+            Assert.EndsWith("setMaterial -3\nendTriangleObject\nendGroup\ncloseFile", scene);
         }
 
         [Fact]
