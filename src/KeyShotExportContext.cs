@@ -650,7 +650,7 @@ namespace KeyShot9Exporter
             {
                 endGroup();
             }
-            inInstance = false;
+            inInstance = groupStack.Count > 0;
         }
 
         public RenderNodeAction OnLinkBegin(LinkNode node)
