@@ -45,7 +45,7 @@ namespace KeyShot9Exporter
         private ElementId currentMaterialId = ElementId.InvalidElementId;
         private int currentSceneMaterialId = ElementId.InvalidElementId.IntegerValue;
         private Dictionary<uint, ElementId> polymeshToMaterialId = new Dictionary<uint, ElementId>();
-        private bool tranformCompass = true;
+        private bool transformCompass = true;
         private Transform northTransform = Transform.Identity;
 
         /// <summary>
@@ -76,12 +76,12 @@ namespace KeyShot9Exporter
             }
         }
 
-        public KeyShotExportContext(Document document, string path, bool exportRpc, bool tranformCompass)
+        public KeyShotExportContext(Document document, string path, bool exportRpc, bool transformCompass)
         {
             this.path = path;
             documentStack.Push(document);
             this.exportRpc = exportRpc;
-            this.tranformCompass = tranformCompass;
+            this.transformCompass = transformCompass;
         }
 
         void addGroup(string name)
@@ -131,7 +131,7 @@ namespace KeyShot9Exporter
             CurrentPolymeshIndex = 0U;
             polymeshToMaterialId.Clear();
             SceneApiWrapper.connected = true;
-            if (tranformCompass)
+            if (transformCompass)
             {
                 ProjectPosition project = currentDocument.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
                 // Rotation about Z by the project angle plus a quarter turn. It is applied to the
@@ -180,13 +180,13 @@ namespace KeyShot9Exporter
                 // Facet indices are local to this polymesh, so they are shifted by the vertex
                 // count already in the shared mesh. For example, with 12 vertices buffered, facet
                 // (0,1,2) is stored as (12,13,14).
-                var idOffest = (int)mesh.vertices.Count;
+                var idOffset = mesh.vertices.Count;
                 for (int i = 0; i < polymesh.NumberOfFacets; i++)
                 {
                     PolymeshFacet facet = polymesh.GetFacet(i);
-                    mesh.triangles.Add(facet.V1 + idOffest);
-                    mesh.triangles.Add(facet.V2 + idOffest);
-                    mesh.triangles.Add(facet.V3 + idOffest);
+                    mesh.triangles.Add(facet.V1 + idOffset);
+                    mesh.triangles.Add(facet.V2 + idOffset);
+                    mesh.triangles.Add(facet.V3 + idOffset);
                 }
 
                 for (int i = 0; i < polymesh.NumberOfPoints; i++)
@@ -225,8 +225,8 @@ namespace KeyShot9Exporter
             }
             for (int i = 0; i < polymesh.NumberOfPoints; i++)
             {
-                XYZ xYZ = polymesh.GetPoint(i);
-                SceneApiWrapper.addVertex((float)xYZ.X, (float)xYZ.Y, (float)xYZ.Z);
+                XYZ point = polymesh.GetPoint(i);
+                SceneApiWrapper.addVertex((float)point.X, (float)point.Y, (float)point.Z);
             }
             if (polymesh.DistributionOfNormals == DistributionOfNormals.OnePerFace)
             {
@@ -238,8 +238,8 @@ namespace KeyShot9Exporter
             }
             for (int i = 0; i < polymesh.NumberOfUVs; i++)
             {
-                UV uV = polymesh.GetUV(i);
-                SceneApiWrapper.addUV((float)uV.U, (float)uV.V);
+                UV uv = polymesh.GetUV(i);
+                SceneApiWrapper.addUV((float)uv.U, (float)uv.V);
             }
             // The material is referenced by its scene id, which must match the id passed to the
             // set* call in addMaterial.
@@ -371,7 +371,7 @@ namespace KeyShot9Exporter
             {
                 // Converts radians to degrees. Dividing by PI/2, then multiplying by 0.5 and 180,
                 // equals multiplying by 180/PI, so PI/4 becomes 45.
-                FOV[i] = (FOV[i] / (float)(float)(Math.PI / 2)) * 0.5f * 180.0f;
+                FOV[i] = (FOV[i] / (float)(Math.PI / 2)) * 0.5f * 180.0f;
             }
 
             // Camera position and directions are rotated by the same north transform as the
@@ -442,8 +442,6 @@ namespace KeyShot9Exporter
                 instanceids.Add(symbolId.IntegerValue, 1);
             }
             FamilySymbol symbol = currentDocument.GetElement(symbolId) as FamilySymbol;
-            node.GetHashCode();
-            currentDocument.GetElement(node.GetSymbolId());
 
             // Categories are collected child first and popped parent first, so the outer group is
             // the top-level category and subcategories nest inside it.
@@ -457,7 +455,7 @@ namespace KeyShot9Exporter
 
             // Records how many category groups this instance opens, so OnInstanceEnd can close
             // exactly that many plus the family group.
-            groupStack.Push(cats.Count + 0);
+            groupStack.Push(cats.Count);
             while (cats.Count > 0)
             {
                 cat = cats.Pop();
@@ -496,8 +494,8 @@ namespace KeyShot9Exporter
                 }
                 for (int i = 0; i < mesh.vertices.Count; i++)
                 {
-                    XYZ xYZ = mesh.vertices[i];
-                    SceneApiWrapper.addVertex((float)xYZ.X, (float)xYZ.Y, (float)xYZ.Z);
+                    XYZ point = mesh.vertices[i];
+                    SceneApiWrapper.addVertex((float)point.X, (float)point.Y, (float)point.Z);
                 }
                 for (int i = 0; i < mesh.normals.Count; i++)
                 {
@@ -506,8 +504,8 @@ namespace KeyShot9Exporter
                 }
                 for (int i = 0; i < mesh.uvs.Count; i++)
                 {
-                    UV uV = mesh.uvs[i];
-                    SceneApiWrapper.addUV((float)uV.U, (float)uV.V);
+                    UV uv = mesh.uvs[i];
+                    SceneApiWrapper.addUV((float)uv.U, (float)uv.V);
                 }
 
                 int id = entry.Key.Key;
@@ -712,7 +710,7 @@ namespace KeyShot9Exporter
         private double lux_eval_blackbody(double wavelength, double T)
         {
             // Planck's law for spectral radiance, with the wavelength in metres and T in kelvin.
-            return 3.7418320000000001e-016 * Math.Pow(wavelength, -5) / (Math.Exp(0.01438786 / (T * wavelength)) - 1.0);
+            return 3.741832e-16 * Math.Pow(wavelength, -5) / (Math.Exp(0.01438786 / (T * wavelength)) - 1.0);
         }
 
         private void lux_temperature_to_xyz(double T, ref double[] xyz)
