@@ -89,7 +89,7 @@ namespace KeyShot9Exporter.Tests
         const string Identity = "transform 1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1";
 
         [Fact]
-        public void Job1_SendsTheViewLiveToTheRunningRenderer()
+        public void SendsTheViewLiveToTheRunningRenderer()
         {
             doc.Add(new Element { Name = "Wall", Category = walls, Nodes = { new MaterialNode(Mat("Steel", "Metal")), Triangle() } });
             string live = Path.Combine(dir, "live.txt");
@@ -109,7 +109,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job1_AFailedConnectionShowsTheErrorAndExportsNothing()
+        public void AFailedConnectionShowsTheErrorAndExportsNothing()
         {
             Environment.SetEnvironmentVariable("SCENEAPI_LIVE", null);
             string shown = Run("1\nn\nn\n");
@@ -118,7 +118,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job2_SavesTheViewAsASceneFile()
+        public void SavesTheViewAsASceneFile()
         {
             string[] lines = Save("n", "n");
             Assert.Equal("openFile " + ScenePath + " Model", lines[0]);
@@ -127,7 +127,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job2_AFileThatCannotBeOpenedStopsTheExport()
+        public void AFileThatCannotBeOpenedStopsTheExport()
         {
             string path = Path.Combine(dir, "missing", "scene.bip");
             new CustomExporter(doc, new KeyShotExportContext(doc, path, false, false)).Export(view);
@@ -136,7 +136,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void TheStartCancelsWithoutAnAnswerOrA3DView()
+        public void TheCommandCancelsWithoutAnAnswerOrA3DView()
         {
             Run("", Result.Cancelled);
             Run("2\nn\nn\n", Result.Cancelled);
@@ -146,7 +146,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job3_GroupsElementMeshesByCategoryAndMergesInstanceMeshesPerMaterial()
+        public void GroupsElementMeshesByCategoryAndMergesInstanceMeshesPerMaterial()
         {
             ElementId steel = Mat("Steel", "Metal"), oak = Mat("Oak", "Wood");
             doc.Add(new Element { Name = "Wall", Category = walls, Nodes = { new MaterialNode(steel), Triangle() } });
@@ -167,7 +167,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job4_AnEmptyAppearanceAssetIsResolvedByNameAndMakesTheMaterialEmissive()
+        public void AnEmptyAppearanceAssetIsResolvedByNameAndMakesTheMaterialEmissive()
         {
             doc.Application.Library.Add(new Asset { Name = "Glow", Properties = { new AssetPropertyDouble { Name = "generic_self_illum_luminance", Value = 100 } } });
             var asset = doc.Add(new AppearanceAssetElement { RenderingAsset = new Asset { Name = "Glow" } });
@@ -177,7 +177,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job4_MaterialsAreDefinedOnceByClassAndGreyWithoutAColour()
+        public void MaterialsAreDefinedOnceByClassAndGreyWithoutAColour()
         {
             ElementId[] ids = { Mat("Steel", "Metal"), Mat("Vinyl", "Plastic", Color.InvalidColorValue), Mat("Pane", "Glass"), Mat("Hide", "Leather"), Mat("Oak", "Wood") };
             var element = doc.Add(new Element { Name = "Box" });
@@ -196,7 +196,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job5_SendsTheCameraWithItsHalfAnglesInDegrees()
+        public void SendsTheCameraWithItsHalfAnglesInDegrees()
         {
             view.Orientation = new ViewOrientation3D(new XYZ(1, 2, 3), XYZ.BasisZ, XYZ.BasisY);
             view.CameraInfo = new CameraInfo { HorizontalExtent = 2, VerticalExtent = 1, RightOffset = 0.5, UpOffset = 0.5, TargetDistance = 1 };
@@ -206,7 +206,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job6_SendsPointLineAndRectangleLights()
+        public void SendsPointLineAndRectangleLights()
         {
             Light("Lamp", new LightType { Intensity = new InitialIntensity { InitialIntensityValue = 100 }, Color = new InitialColor { TemperatureValue = 3000 } });
             Light("Tube", new LightType { Shape = new LineLightShape { EmitLength = 2 }, Intensity = new InitialIntensity { InitialIntensityValue = 10 } });
@@ -222,7 +222,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job6_APhotometricWebWritesItsProfileAndOneLeavingTheTexturesFolderFallsBack()
+        public void APhotometricWebWritesItsProfileAndOneLeavingTheTexturesFolderFallsBack()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(dir, "registry"));
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Telbelix\KeyShot 9").SetValue("ResourceFolder", dir);
@@ -240,7 +240,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job7_ExportsRpcPlaceholdersOnlyWhenTheOptionIsOn()
+        public void ExportsRpcPlaceholdersOnlyWhenTheOptionIsOn()
         {
             doc.Add(new Element { Name = "Tree", Bounds = new BoundingBoxXYZ { Min = new XYZ(-1, -2, 0), Max = new XYZ(1, 2, 5) }, Nodes = { new RPCNode { NodeName = "Oak tree" } } });
             Assert.Contains(string.Join("\n", "beginTriangleObject Oak tree", "addTriangle 0 1 2", "addTriangle 2 1 3",
@@ -250,7 +250,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job8_ExportsALinkedModelInsideAGroupNamedAfterTheLink()
+        public void ExportsALinkedModelInsideAGroupNamedAfterTheLink()
         {
             var site = new Document { Title = "Site" };
             site.Add(new View3D { Name = "Site 3D" });
@@ -274,7 +274,7 @@ namespace KeyShot9Exporter.Tests
         }
 
         [Fact]
-        public void Job9_TurnsTheRootGroupsAndTheCameraToProjectNorth()
+        public void TurnsTheRootGroupsAndTheCameraToProjectNorth()
         {
             doc.ActiveProjectLocation.Position.Angle = Math.PI / 2;
             view.Orientation = new ViewOrientation3D(new XYZ(1, 2, 3), XYZ.BasisZ, new XYZ(1, 1, 0));
